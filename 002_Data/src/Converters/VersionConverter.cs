@@ -1,0 +1,25 @@
+using System;
+using Data.Helpers;
+using Newtonsoft.Json;
+
+namespace Data.Converters
+{
+    public class VersionConverter : JsonConverter<Version>
+    {
+        public override Version ReadJson(JsonReader reader, Type objectType, Version existingValue, bool hasExistingValue, JsonSerializer serializer)
+        {
+            Version version = default;
+            string raw = VersionHelper.EnsureFullVersionFormat(reader.Value?.ToString());
+            if (Version.TryParse(raw, out version))
+            {
+                return version;
+            }
+            return null;
+        }
+
+        public override void WriteJson(JsonWriter writer, Version value, JsonSerializer serializer)
+        {
+            writer.WriteValue(value?.ToString());
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Data.DTOs
+{
+    public class PluginRuleInfo : RuleInfo
+    {
+        [JsonProperty("sdkVersion")]
+        public string SdkVersion { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Data.Enums
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum ConsoleAppMethod
+    { 
+        None,
+        CheckUpdates,
+        UpdateMainPlugin,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Data.Enums
+{
+    public enum UpdaterType
+    {
+        None,
+        AutoRepo,
+        Server
+    }
+}
