@@ -37,8 +37,9 @@ namespace Get.Front.SamplePlugin
                     PluginContext.Operations.AddButtonToPluginsMenu(SettingsHelper.MainPluginName + ": " + Resource.UpdateSettings, UpdateSettings)
                 };
                 
-                DependencyInjectionHelper.Initialize();
+                // Settings first: UpdaterType picks the update service when DI is built.
                 SettingsHelper.CheckAndOverrideSettings();
+                DependencyInjectionHelper.Initialize();
                 // Blocks the constructor until the properties are set; the updater init below
                 // relies on the host being ready.
                 IikoHelper.SetProps().Wait();

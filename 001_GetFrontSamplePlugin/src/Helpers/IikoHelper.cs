@@ -128,6 +128,7 @@ internal static class IikoHelper
         SetVersionsFromLogFile();
         SetHwidFromLogFile();
         await SetDealerName();
+        _logger.Info($"SDK version '{_currentSdkVersion}', HWID '{_hwid}', front process {_frontProcessId}, dealer '{_dealerName}'");
     }
 
     private static void SetPropsFromSdk()
@@ -169,7 +170,7 @@ internal static class IikoHelper
     }
 
     /// <summary>
-    /// Reads the cash server log backwards byte by byte; the HWID sits on the line just before the
+    /// Reads the cash server log backwards byte by byte; the HWID sits on the line right after the
     /// one ending in ": {crmId}", and the value after the first colon is taken.
     /// </summary>
     private static void SetHwidFromLogFile()
@@ -192,20 +193,27 @@ internal static class IikoHelper
                     string currentRow = null;
                     string nextRow = null;
 
-                    // The stream is moved by hand while the reader keeps its own buffer, so the
-                    // rows read need not line up with the newline just found.
                     fileStream.Seek(0, SeekOrigin.End);
                     long position = fileStream.Length;
 
                     while (position > 0)
                     {
                         fileStream.Seek(--position, SeekOrigin.Begin);
-                        
-                        if ((char)fileStream.ReadByte() == '\n')
+                        var isNewLine = (char)fileStream.ReadByte() == '\n';
+
+                        if (isNewLine || position == 0)
                         {
-                            // Later, earlier-in-file matches overwrite the HWID and process id, so
-                            // the last assignment made during the scan wins.
-                            if (!string.IsNullOrWhiteSpace(nextRow) && nextRow.Contains($": {_crmId}"))
+                            // The stream is moved by hand, so the reader's buffer is dropped and it
+                            // reads the row that starts right after this newline (or the first row).
+                            if (!isNewLine)
+                                fileStream.Seek(0, SeekOrigin.Begin);
+                            streamReader.DiscardBufferedData();
+                            currentRow = nextRow;
+                            nextRow = streamReader.ReadLine();
+
+                            // The scan runs from the end of the file, so the first match of each is
+                            // the newest one and is kept.
+                            if (string.IsNullOrWhiteSpace(_hwid) && !string.IsNullOrWhiteSpace(nextRow) && nextRow.Contains($": {_crmId}"))
                             {
                                 if (!string.IsNullOrWhiteSpace(currentRow) && currentRow.Contains(":"))
                                 {
@@ -213,27 +221,19 @@ internal static class IikoHelper
                                 }
                             }
 
-                            if (!string.IsNullOrWhiteSpace(currentRow) && currentRow.Contains("/ParentProcessId="))
+                            if (_frontProcessId == 0 && !string.IsNullOrWhiteSpace(nextRow) && nextRow.Contains("/ParentProcessId="))
                             {
-                                var startIndex = currentRow.IndexOf("/ParentProcessId=") + "/ParentProcessId=".Length;
-                                var endIndex = currentRow.IndexOf(' ', startIndex);
+                                var startIndex = nextRow.IndexOf("/ParentProcessId=") + "/ParentProcessId=".Length;
+                                var endIndex = nextRow.IndexOf(' ', startIndex);
                                 if (endIndex == -1)
                                 {
-                                    endIndex = currentRow.Length;
+                                    endIndex = nextRow.Length;
                                 }
 
                                 // int.Parse throws on a non-numeric id; the catch below then logs
                                 // it and the scan stops, keeping what was found so far.
-                                _frontProcessId = int.Parse(currentRow.Substring(startIndex, endIndex - startIndex));
+                                _frontProcessId = int.Parse(nextRow.Substring(startIndex, endIndex - startIndex));
                             }
-
-                            currentRow = nextRow;
-                            nextRow = streamReader.ReadLine();
-                        }
-                        else if (position == 0)
-                        {
-                            currentRow = nextRow;
-                            nextRow = streamReader.ReadLine();
                         }
                     }
                 }

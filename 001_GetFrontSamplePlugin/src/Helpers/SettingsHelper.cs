@@ -129,8 +129,7 @@ public static class SettingsHelper
             CheckLicenseUrl = settings.CheckLicenseUrl;
         }
 
-        // Throws if AdditionalInfo is absent from the file; an empty dictionary resets the
-        // property to null.
+        // An absent or empty AdditionalInfo resets the property to null.
         if (settings.AdditionalInfo.Any())
         {
             AdditionalInfo = settings.AdditionalInfo;

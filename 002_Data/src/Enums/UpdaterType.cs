@@ -4,6 +4,7 @@ namespace Data.Enums
     {
         None,
         AutoRepo,
+        Repository = AutoRepo,
         Server
     }
 }
