@@ -48,8 +48,9 @@ namespace Get.Front.SamplePlugin.Services.Updaters
         protected abstract Task CheckUpdates(IExternalServiceClient client);
 
         protected static Version UpdaterVersion => File.Exists(SettingsHelper.UpdaterFileFullName)
-            ? new Version(VersionHelper.EnsureFullVersionFormat(FileVersionInfo.GetVersionInfo(SettingsHelper.UpdaterFileFullName).FileVersion))
-            : null;
+            && Version.TryParse(VersionHelper.EnsureFullVersionFormat(FileVersionInfo.GetVersionInfo(SettingsHelper.UpdaterFileFullName).FileVersion), out var version)
+                ? version
+                : null;
 
         public async Task<bool> TryInit()
         {
