@@ -15,7 +15,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace SamplePlugin.Tests
+namespace Get.Front.SamplePlugin.Tests
 {
     /// <summary>
     /// What the tests start: the terminal stand-in, in this process or as FrontHost.exe, the repository stand-in and a

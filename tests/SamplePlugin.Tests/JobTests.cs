@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using System.Threading;
 using Xunit;
-using static SamplePlugin.Tests.Infrastructure;
+using static Get.Front.SamplePlugin.Tests.Infrastructure;
 
-namespace SamplePlugin.Tests
+namespace Get.Front.SamplePlugin.Tests
 {
     /// <summary>
     /// The jobs, through FrontHost.exe as a person runs them: start, the buttons, restart and stop.
