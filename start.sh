@@ -4,7 +4,7 @@
 # out/SamplePlugin. Arguments are passed to FrontHost after the folder: [storage folder] [host data json].
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build SamplePlugin.slnx -nologo -v q
+dotnet build SamplePlugin.slnx -nologo -v q -clp:ErrorsOnly
 mono out/RepositoryServer/RepositoryServer.exe >out/RepositoryServer.log 2>&1 &
 trap 'kill $!' EXIT
 MONO_IOMAP=all mono out/FrontHost/FrontHost.exe out/SamplePlugin "$@"

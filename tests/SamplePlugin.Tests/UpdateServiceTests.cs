@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Threading.Tasks;
 using Get.Front.SamplePlugin.Helpers;
 using Get.Front.SamplePlugin.Services;
 using Get.Front.SamplePlugin.Services.Updaters;
@@ -68,13 +69,13 @@ namespace Get.Front.SamplePlugin.Tests
         }
 
         [Fact]
-        public void Refused_TryInitIsFalse_AndNothingIsChecked()
+        public async Task Refused_TryInitIsFalse_AndNothingIsChecked()
         {
             Rules(NewerModule);
             using (var service = new RepositoryAutoUpdateService(_logger, null))
             {
-                Assert.False(service.TryInit().Result);
-                service.CheckUpdates().Wait();
+                Assert.False(await service.TryInit());
+                await service.CheckUpdates();
             }
             Assert.Contains("Response [Forbidden]", Log);
             Assert.Contains("is not licensed: updates are not checked", Log);
@@ -82,27 +83,27 @@ namespace Get.Front.SamplePlugin.Tests
 
             Licence("OnlyServer");
             using (var service = new RepositoryAutoUpdateService(_logger, null))
-                Assert.False(service.TryInit().Result);
+                Assert.False(await service.TryInit());
 
             var request = Updater("");
             Licence("OnlyAutoRepo");
             using (var service = new ServerUpdateService(_logger, new ConsoleAppHandler(_logger)))
             {
-                Assert.False(service.TryInit().Result);
-                service.CheckUpdates().Wait();
+                Assert.False(await service.TryInit());
+                await service.CheckUpdates();
             }
             Assert.False(File.Exists(request));
         }
 
         [Fact]
-        public void Repository_DownloadsANewerModule_AndRestarts()
+        public async Task Repository_DownloadsANewerModule_AndRestarts()
         {
             Rules(NewerModule);
             Licence("OnlyAutoRepo");
             using (var service = new RepositoryAutoUpdateService(_logger, null))
             {
-                Assert.True(service.TryInit().Result);
-                service.CheckUpdates().Wait();
+                Assert.True(await service.TryInit());
+                await service.CheckUpdates();
             }
             Assert.True(File.Exists(Path.Combine(NewModuleFolder, "SampleInstance.txt")));
             Assert.True(File.Exists(Path.Combine(_local, "rules.json")));
@@ -111,31 +112,31 @@ namespace Get.Front.SamplePlugin.Tests
         }
 
         [Fact]
-        public void Repository_OffersAPreviewOnlyWhenAllowed()
+        public async Task Repository_OffersAPreviewOnlyWhenAllowed()
         {
             Rules("{'instance':{'1.0':{'sdkVersion':'v8'},'1.1':{'sdkVersion':'v8','isPreview':true}}}");
             Licence("All");
             using (var service = new RepositoryAutoUpdateService(_logger, null))
             {
-                Assert.True(service.TryInit().Result);
-                service.CheckUpdates().Wait();
+                Assert.True(await service.TryInit());
+                await service.CheckUpdates();
                 Assert.False(Directory.Exists(NewModuleFolder));
 
                 Set(nameof(SettingsHelper.AllowPreview), true);
-                service.CheckUpdates().Wait();
+                await service.CheckUpdates();
                 Assert.True(Directory.Exists(NewModuleFolder));
             }
         }
 
         [Fact]
-        public void SupportCurrentSDK_NeedsTheSdkAndTheMainVersionRange()
+        public async Task SupportCurrentSDK_NeedsTheSdkAndTheMainVersionRange()
         {
             Rules("{'instance':{'1.0':{'sdkVersion':'v8','minRefVersion':'1.0','maxRefVersion':'1.0'},'1.1':{'sdkVersion':'v9'}," +
                 "'1.2':{'sdkVersion':'v8','maxRefVersion':'0.9'},'1.3':{'sdkVersion':'v8','minRefVersion':'1.1'}}}");
             Licence("All");
             using (var service = new RepositoryAutoUpdateService(_logger, null))
             {
-                Assert.True(service.TryInit().Result);
+                Assert.True(await service.TryInit());
                 Assert.True(service.SupportCurrentSDK(new Version(1, 0, 0, 0)));
                 Assert.False(service.SupportCurrentSDK(new Version(1, 1, 0, 0)));
                 Assert.False(service.SupportCurrentSDK(new Version(1, 2, 0, 0)));
@@ -145,55 +146,55 @@ namespace Get.Front.SamplePlugin.Tests
         }
 
         [Fact]
-        public void Repository_DownloadsTheSuccessorOfADeprecatedMainPlugin()
+        public async Task Repository_DownloadsTheSuccessorOfADeprecatedMainPlugin()
         {
             Rules("{'main':{'1.0':{'depricated':true,'updateTo':'1.1'}}}");
             Zip(Path.Combine(_repository, "SamplePlugin_1.1.zip"), "SamplePlugin.txt", "1.1");
             Licence("All");
             using (var service = new RepositoryAutoUpdateService(_logger, null))
             {
-                Assert.True(service.TryInit().Result);
-                service.CheckUpdates().Wait();
+                Assert.True(await service.TryInit());
+                await service.CheckUpdates();
             }
             Assert.True(File.Exists(Path.Combine(_local, "SamplePlugin_1.1.zip")));
             Assert.True(SettingsHelper.IsNeedUpdateMainPlugin);
         }
 
         [Fact]
-        public void PendingUpdate_RestartsWhenForced_OrWhenTheTimeAndTheCafeSessionAllow()
+        public async Task PendingUpdate_RestartsWhenForced_OrWhenTheTimeAndTheCafeSessionAllow()
         {
             Rules(NewerModule);
             Licence("All");
             Set(nameof(SettingsHelper.UpdateInTime), DateTime.Today.AddDays(1).AddTicks(-1));
             using (var service = new RepositoryAutoUpdateService(_logger, null))
             {
-                void AssertRestart(bool expected)
+                async Task AssertRestart(bool expected)
                 {
                     Set(nameof(SettingsHelper.IsNeedReboot), false);
-                    service.CheckUpdates().Wait();
+                    await service.CheckUpdates();
                     Assert.True(SettingsHelper.IsNeedUpdateInstance);
                     Assert.Equal(expected, SettingsHelper.IsNeedReboot);
                 }
 
-                Assert.True(service.TryInit().Result);
-                AssertRestart(false);
+                Assert.True(await service.TryInit());
+                await AssertRestart(false);
                 Set(nameof(SettingsHelper.IsNeedForceUpdate), true);
-                AssertRestart(true);
+                await AssertRestart(true);
                 Set(nameof(SettingsHelper.IsNeedForceUpdate), false);
                 Rules("{'instance':{'1.0':{'sdkVersion':'v8'},'1.1':{'sdkVersion':'v8','forcedFor':['1.0']}}}");
-                AssertRestart(true);
+                await AssertRestart(true);
 
                 Rules(NewerModule);
                 Set(nameof(SettingsHelper.UpdateInTime), DateTime.Today);
                 Set(nameof(SettingsHelper.UpdateWhenCafeSassionClosed), true);
-                AssertRestart(false);
+                await AssertRestart(false);
                 PluginContext.Operations.GetCafeSession().IsClosed = true;
-                AssertRestart(true);
+                await AssertRestart(true);
             }
         }
 
         [Fact]
-        public void Server_TakesTheUpdaterFlags_AndLogsItsLines()
+        public async Task Server_TakesTheUpdaterFlags_AndLogsItsLines()
         {
             var request = Updater("echo '[INFO] Checking'\necho '[WARN_MESSAGE] Look at the repository'\necho '" +
                 Json("{'type':'Response','method':'CheckUpdates','data':{'type':'ConsoleAppDataCheckUpdateResponse','IsNeedUpdateMainPlugin':true}}") + "'");
@@ -201,8 +202,8 @@ namespace Get.Front.SamplePlugin.Tests
             Licence("OnlyServer");
             using (var service = new ServerUpdateService(_logger, new ConsoleAppHandler(_logger)))
             {
-                Assert.True(service.TryInit().Result);
-                service.CheckUpdates().Wait();
+                Assert.True(await service.TryInit());
+                await service.CheckUpdates();
             }
             Assert.True(SettingsHelper.IsNeedUpdateMainPlugin);
             Assert.False(SettingsHelper.IsNeedUpdateInstance);
@@ -213,15 +214,15 @@ namespace Get.Front.SamplePlugin.Tests
         }
 
         [Fact]
-        public void Server_WithoutAResponse_ChangesNothing()
+        public async Task Server_WithoutAResponse_ChangesNothing()
         {
             Updater("echo '[ERROR] The repository is out of reach'");
             Rules("{}");
             Licence("All");
             using (var service = new ServerUpdateService(_logger, new ConsoleAppHandler(_logger)))
             {
-                Assert.True(service.TryInit().Result);
-                service.CheckUpdates().Wait();
+                Assert.True(await service.TryInit());
+                await service.CheckUpdates();
             }
             Assert.False(SettingsHelper.IsNeedUpdateMainPlugin);
             Assert.Contains("[ERROR][Main] The repository is out of reach", Log);
