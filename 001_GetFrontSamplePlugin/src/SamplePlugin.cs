@@ -77,7 +77,7 @@ namespace Get.Front.SamplePlugin
             try
             {
                 SettingsHelper.CheckAndOverrideSettings();                
-                tuple.Item1.ShowOkPopup(Resource.Restart, Resource.Success);
+                tuple.Item1.ShowOkPopup(Resource.UpdateSettings, Resource.Success);
             }
             catch (Exception e)
             {
@@ -151,6 +151,8 @@ namespace Get.Front.SamplePlugin
                 _updater.SartUpdateMainPlugin();
 
             _subscriptions?.ForEach(x => x?.Dispose());
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
         }
 
         public static Version InstancePluginVersion = null;

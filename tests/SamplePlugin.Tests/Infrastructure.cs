@@ -87,13 +87,13 @@ namespace Get.Front.SamplePlugin.Tests
         /// Joins the plug-in's code in this process as the terminal does: the host's services in PluginContext, its
         /// logs in a new storage folder, DI built and the terminal's data gathered by IikoHelper.SetProps.
         /// </summary>
-        public static Host StartTerminal(string cashServerLog, string partnersUrl)
+        public static Host StartTerminal(string cashServerLog, string partnersUrl, string apiVersion = "V8")
         {
             var host = new Host(Path.GetDirectoryName(typeof(SettingsHelper).Assembly.Location), NewFolder(),
                 HostData.Load(Path.Combine(Path.GetDirectoryName(typeof(Infrastructure).Assembly.Location), "host.json")));
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(host.LogFile), "cash-server.log"), cashServerLog);
             PluginContext.Initialize(host, host, host, null);
-            host.Info("Initialized as V8 plugin");
+            host.Info($"Initialized as {apiVersion} plugin");
             Set(nameof(SettingsHelper.PartnersUrl), partnersUrl);
             DependencyInjectionHelper.Initialize();
             foreach (var field in new[] { "_hwid", "_dealerName", "_currentSdkVersion", "_frontProcessId" })

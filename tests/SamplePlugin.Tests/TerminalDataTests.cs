@@ -38,9 +38,10 @@ namespace Get.Front.SamplePlugin.Tests
         }
 
         [Fact]
-        public void LogScan_FindsASessionAtTheStartOfTheFile()
+        public void LogScan_FindsASessionAtTheStartOfTheFile_AndTheLowerCaseSdkLine()
         {
-            StartTerminal(NewSession.TrimEnd('\n'), _partnersUrl);
+            StartTerminal(NewSession.TrimEnd('\n'), _partnersUrl, "v5");
+            Assert.Equal("v5", IikoHelper.CurrentSdkVersion);
             Assert.Equal("NEW-HWID", IikoHelper.Hwid);
             Assert.Equal(200, IikoHelper.FrontProcessId);
         }

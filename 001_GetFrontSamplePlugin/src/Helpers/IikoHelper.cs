@@ -279,7 +279,7 @@ internal static class IikoHelper
                     //[12/13/2021 2:57:01 PM][INFO][Main] Initialized as v5 plugin
                     if (string.IsNullOrWhiteSpace(_currentSdkVersion))
                     {
-                        var regex = new Regex(@"Initialized as (V\d?\w+) plugin");
+                        var regex = new Regex(@"Initialized as (V\d?\w+) plugin", RegexOptions.IgnoreCase);
                         var matches = regex.Matches(line);
                         if (matches.Count > 0)
                         {
