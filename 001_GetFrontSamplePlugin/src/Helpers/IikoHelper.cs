@@ -16,11 +16,11 @@ namespace Get.Front.SamplePlugin.Helpers;
 
 internal static class IikoHelper
 {
-    private static readonly IPluginLogger _logger = DependencyInjectionHelper.GetService<IPluginLogger>();
     /// <summary>
     /// Static initializers run on first use of this class, so the DI container must already be
     /// initialized or the logger lookup throws.
     /// </summary>
+    private static readonly IPluginLogger _logger = DependencyInjectionHelper.GetService<IPluginLogger>();
     private static readonly IReadOnlyList<string> _supportedSdkVersions = PluginContext.Integration.GetSupportedApiVersions(true);
     private static readonly string _pluginPathName = Path.GetFileName(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
 
@@ -367,7 +367,7 @@ internal static class IikoHelper
 
     private static string TrimPath(string path, string folderName)
     {
-        var index = path.LastIndexOf($"{folderName}");
+        var index = path.LastIndexOf(folderName);
         if (index != -1)
         {
             return path.Substring(0, index + folderName.Length) + "\\";

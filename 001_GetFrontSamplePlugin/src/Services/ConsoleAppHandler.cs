@@ -44,16 +44,15 @@ namespace Get.Front.SamplePlugin.Services
                 while (!process.StandardOutput.EndOfStream)
                 {
                     string message = reader?.ReadLine();
-                    string line = message;
                     if (message != null)
                     {
-                        LoggingConsoleMessage(line);
+                        LoggingConsoleMessage(message);
                         // A response is recognised by the quoted method name and the quoted
                         // Response type both appearing in the line, without parsing every line as
                         // JSON.
-                        if (line.Contains($"\"{method}\"") && line.Contains($"\"{ConsoleAppMessageType.Response}\""))
+                        if (message.Contains($"\"{method}\"") && message.Contains($"\"{ConsoleAppMessageType.Response}\""))
                         {
-                            var responseMessage = JsonConvert.DeserializeObject<ConsoleAppMessageInfo>(line);
+                            var responseMessage = JsonConvert.DeserializeObject<ConsoleAppMessageInfo>(message);
                             if (responseMessage?.Data == null)
                                 break;
                             return responseMessage.Data.Deserialize<V>();

@@ -8,9 +8,8 @@ namespace Data.Converters
     {
         public override Version ReadJson(JsonReader reader, Type objectType, Version existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
-            Version version = default;
             string raw = VersionHelper.EnsureFullVersionFormat(reader.Value?.ToString());
-            if (Version.TryParse(raw, out version))
+            if (Version.TryParse(raw, out var version))
             {
                 return version;
             }
