@@ -10,13 +10,13 @@ namespace Data.Helpers
             if (string.IsNullOrWhiteSpace(version))
                 return version;
 
-            var s = version.Split('.');
-            while (s.Length < 4)
+            var segments = version.Split('.');
+            while (segments.Length < 4)
             {
-                Array.Resize(ref s, s.Length + 1);
-                s[s.Length - 1] = "0";
+                Array.Resize(ref segments, segments.Length + 1);
+                segments[segments.Length - 1] = "0";
             }
-            return string.Join(".", s);
+            return string.Join(".", segments);
         }
 
         public static string TransformVersion(Version version)
