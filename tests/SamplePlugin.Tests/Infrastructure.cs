@@ -23,7 +23,8 @@ namespace Get.Front.SamplePlugin.Tests
     /// </summary>
     internal static class Infrastructure
     {
-        public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Infrastructure).Assembly.Location), "..", ".."));
+        private static readonly string TestFolder = Path.GetDirectoryName(typeof(Infrastructure).Assembly.Location);
+        public static readonly string Root = Path.GetFullPath(Path.Combine(TestFolder, "..", ".."));
 
         public static string NewFolder()
         {
@@ -90,7 +91,7 @@ namespace Get.Front.SamplePlugin.Tests
         public static Host StartTerminal(string cashServerLog, string partnersUrl, string apiVersion = "V8")
         {
             var host = new Host(Path.GetDirectoryName(typeof(SettingsHelper).Assembly.Location), NewFolder(),
-                HostData.Load(Path.Combine(Path.GetDirectoryName(typeof(Infrastructure).Assembly.Location), "host.json")));
+                HostData.Load(Path.Combine(TestFolder, "host.json")));
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(host.LogFile), "cash-server.log"), cashServerLog);
             PluginContext.Initialize(host, host, host, null);
             host.Info($"Initialized as {apiVersion} plugin");
